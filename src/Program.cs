@@ -13,8 +13,8 @@ using FTM.Data.DB.SQLite;
 using FTM.Data.NextDB;
 using FTM.Data.NextDB.Converters;
 using FTM.Converter.Properties;
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 using System.Security.AccessControl;
 
 namespace FTM.Converter
