@@ -19,8 +19,6 @@ namespace FTM.Data.DB
 
         public TreeFile(string path)
         {
-            if (!File.Exists(path))
-                throw new FileNotFoundException("Tree file not found", path);
             _path = path;
             _foundHeaderByte = SwapHeaderByte(SqliteHeaderByte);
             Connection = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = path, FailIfMissing = true }.ToString());
