@@ -182,7 +182,21 @@ namespace FTM.Converter
                 if (VistaDbOperationRequested)
                 {
                     // Before shuttling the file off to 64bit land, we need to upgrade it with
-                    // 32bit VistaDB DLLs.
+                    // 32bit VistaDB DLLs. A distinct output file is first made a copy of the input,
+                    // and only the copy is upgraded.
+                    if (!_validateOnly && !string.IsNullOrEmpty(_outFile) && !_outFile.Equals(_inFile))
+                    {
+                        try
+                        {
+                            File.Copy(_inFile, _outFile, true);
+                        }
+                        catch (Exception e)
+                        {
+                            Trace.Fail("Conversion failed", e.ToString());
+                            return (int)ReturnCode.Error;
+                        }
+                        _inFile = _outFile;
+                    }
                     var status = RunConvert32bit();
                     // Stop on failure, or when the 32-bit pass already reached the final target.
                     if (status != 0 || vistaDbToSqlite)
@@ -209,7 +223,8 @@ namespace FTM.Converter
                 var status = RunConvert64bit();
                 if (status != 0)
                     return status;
-                // go from 201301010000 -> XXXXXX.XXX (with 32bit DLLs)
+                // go from 201301010000 -> XXXXXX.XXX (with 32bit DLLs), on the file the 64bit step wrote
+                _inFile = _outFile;
                 _inVersion = _outVersion;
                 _outVersion = savedOutVersion;
             }

@@ -171,6 +171,12 @@ namespace FTM.Converter.Tests
             Assert.Equal(0, Run("/iv", "20100101.000", "/ov", "20190708.000", tree).Code);
             Assert.Equal("20190708.0", Stored(tree));
             Assert.Equal(0x20, Bytes(tree)[21]);
+
+            var original = Tree(20100101);
+            var before = Bytes(original);
+            Assert.Equal(0, Run("/iv", "20100101.000", "/ov", "20130101.000", original, "out.ftm").Code);
+            Assert.Equal(before, Bytes(original));
+            Assert.Equal("20130101.0", Stored("out.ftm"));
         }
 
         [Fact]
@@ -179,6 +185,11 @@ namespace FTM.Converter.Tests
             var tree = Tree(20190708);
             Assert.Equal(0, Run("/iv", "20190708.000", "/ov", "20100101.000", tree).Code);
             Assert.Equal("20100101.0", Stored(tree));
+
+            var original = Tree(20190708);
+            Assert.Equal(0, Run("/iv", "20190708.000", "/ov", "20100101.000", original, "out.ftm").Code);
+            Assert.Equal("20190708.0", Stored(original));
+            Assert.Equal("20100101.0", Stored("out.ftm"));
         }
 
         [Fact]
