@@ -127,8 +127,8 @@ namespace FTM.Converter
             _outVersion = FileDescriptor.IllegalVersion;
 
             ConversionGraph = new AdjacencyGraph<FileDescriptor, TaggedEdge<FileDescriptor, FileConverter>>(false);
-            // Keeps the first instance of each descriptor, so all edges share one vertex object
-            // per version. This relies on FileDescriptor equality rather than reference identity.
+            // Adds each version once as a vertex. Edges hold their converter's own descriptors, so
+            // this relies on FileDescriptor equality rather than reference identity.
             var vertices = new Dictionary<FileDescriptor, FileDescriptor>();
             foreach (var c in Converters)
             {
@@ -546,13 +546,11 @@ namespace FTM.Converter
                 // Create a dijkistra function with a static cost function of 1 for each edge, and try to find the
                 // shortest distance between a source and a target.
                 var compoundConverter = new CompoundFileConverter(Array.Empty<FileConverter>());
-                IEnumerable<TaggedEdge<FileDescriptor, FileConverter>> result1;
-                // Dijkstra's search with a uniform edge cost of 1 gives the chain with the fewest
-                // steps. The returned delegate yields the edges in path order from source to
-                // target.
-                if (ConversionGraph.ShortestPathsDijkstra(e => 1, source)(target, out result1))
+                IEnumerable<TaggedEdge<FileDescriptor, FileConverter>> path;
+                // The returned delegate yields the edges in path order from source to target.
+                if (ConversionGraph.ShortestPathsDijkstra(e => 1, source)(target, out path))
                 {
-                    foreach (var fc in result1)
+                    foreach (var fc in path)
                     {
                         compoundConverter.AddConverter(fc.Tag);
                     }
