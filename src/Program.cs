@@ -35,8 +35,8 @@ namespace FTM.Converter
         /// SQLite result codes as reported by SQLiteException.ErrorCode. They are mapped to
         /// ReturnCode values in MapErrorCode.
         /// </summary>
-        private const int WRITE_TO_READONLY_DATABASE_ERROR = 8;
-        private const int DISK_FULL_ERROR = 13;
+        private const int WRITE_TO_READONLY_DATABASE_ERROR = (int)SQLiteErrorCode.ReadOnly;
+        private const int DISK_FULL_ERROR = (int)SQLiteErrorCode.Full;
 
         /// <summary>
         /// One vertex per distinct FileDescriptor and one edge per converter. The edge's Tag is the
@@ -303,7 +303,7 @@ namespace FTM.Converter
                 Trace.Fail("Integrity check failed");
                 return (int)ReturnCode.IntegrityCheckFailed;
             }
-            catch (System.Data.SQLite.SQLiteException e)
+            catch (SQLiteException e)
             {
                 Trace.Fail("Conversion failed", e.ToString());
                 // Maps readonly and disk-full SQLite errors to their own codes. All other SQLite
