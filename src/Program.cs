@@ -385,8 +385,7 @@ namespace FTM.Converter
                     return proc.ExitCode;
             }
 
-            // Any exit code outside ReturnCode, including -1 from a usage error, ends in an
-            // exception rather than a status.
+            // Any exit code outside ReturnCode ends in an exception rather than a status.
             throw new Exception("Unknown error " + proc.ExitCode + " converting file");
         }
 
@@ -529,8 +528,7 @@ namespace FTM.Converter
             Trace.TraceError(Resources.ErrorMsg, errorMsg);
             Console.WriteLine(Resources.ErrorMsg, errorMsg);
             Console.WriteLine(Resources.Usage);
-            // Ends the process with -1, which does not match any ReturnCode except Error.
-            Environment.Exit(-1);
+            Environment.Exit((int)ReturnCode.Error);
         }
 
         /// <summary>
